@@ -34,7 +34,7 @@ namespace EvtaLix.Setup
             // Runs before anything is downloaded, so an unusable folder fails without network
             // traffic or temp files.
             PrepareTarget(installDir);
-            Leftovers.Clean(installDir, dataToo: true);
+            Leftovers.Clean(installDir, install: true);
             NoteOtherRegisteredInstall(installDir, req);
 
             string parent = Path.GetDirectoryName(installDir)!;
@@ -206,7 +206,7 @@ namespace EvtaLix.Setup
             Directory.CreateDirectory(staging);
             // The trailing separator keeps a sibling such as "staging2" from passing the prefix
             // check.
-            string stagingPrefix = PathUtil.Normalize(staging) + '\\';
+            string stagingPrefix = PathUtil.Normalize(staging) + Path.DirectorySeparatorChar;
             try
             {
                 using ZipArchive archive = ZipFile.OpenRead(zipPath);

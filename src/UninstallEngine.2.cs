@@ -12,7 +12,7 @@ namespace EvtaLix.Setup
 	internal sealed class UninstallEngine
 	{
 		/// <summary>
-		/// Asked with the distinct names of running launcher processes before any is closed;
+		/// Asked with the distinct paths of running launcher processes before any is closed;
 		/// returning false cancels the whole uninstall. The default answers yes without asking.
 		/// </summary>
 		public ConfirmClose ConfirmCloseLauncher { get; set; } = (_, __) => Task.FromResult(true);
@@ -34,13 +34,13 @@ namespace EvtaLix.Setup
 
 			progress.Report(new InstallProgress(Step.Closing, "Closing EvtaLix Launcher…", 0.1, indeterminate: true));
 			// Close any running copy before removing files so the delete can succeed.
-			var running = InstallEngine.FindLauncher(dir, new[] { exeName, "evtalix-launcher.exe" });
+			var running = InstallEngine.FindLauncher(dir, new[] { exeName, "evtalix-launcher.exe" }, anyLocation: false);
 			try
 			{
 				if (running.Count > 0)
 				{
-					var names = running.Select(r => r.Name).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-					if (!await ConfirmCloseLauncher(names, ct).ConfigureAwait(false))
+					var paths = running.Select(r => r.ExePath).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+					if (!await ConfirmCloseLauncher(paths, ct).ConfigureAwait(false))
 						throw new OperationCanceledException("The user chose not to close the launcher.");
 					if (!LauncherProcesses.CloseAll(running, ct))
 						throw new SetupException(
