@@ -111,7 +111,7 @@ namespace EvtaLix.Setup.UI
 
         private void ShowError(Exception ex)
         {
-            Page(GlyphMode.Error, uninstall ? "Uninstall couldn't finish" : "Setup couldn't finish", "Nothing else was changed.");
+            Page(GlyphMode.Error, uninstall ? "Uninstall couldn't finish" : "Setup couldn't finish", installDir);
             Add(Wrapped(ex is SetupException ? ex.Message : "Something went wrong. Please try again."), Edge, 104, 496, 96);
             LinkText open = Add(new LinkText { Text = "Open the log" }, Edge, 208, 200, 20);
             open.Click += delegate { OpenLog(); };
