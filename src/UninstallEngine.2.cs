@@ -39,8 +39,8 @@ namespace EvtaLix.Setup
 			{
 				if (running.Count > 0)
 				{
-					var paths = running.Select(r => r.ExePath).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-					if (!await ConfirmCloseLauncher(paths, ct).ConfigureAwait(false))
+					var names = running.Select(r => r.ExePath).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+					if (!await ConfirmCloseLauncher(names, ct).ConfigureAwait(false))
 						throw new OperationCanceledException("The user chose not to close the launcher.");
 					if (!LauncherProcesses.CloseAll(running, ct))
 						throw new SetupException(
