@@ -13,6 +13,8 @@ namespace EvtaLix.Setup.UI
     internal sealed class SetupForm : Form
     {
         private const float PageWidth = 560, PageHeight = 340, Edge = 32;
+        /// <summary>A path on one line, shortened in the middle when it doesn't fit.</summary>
+        private const TextFormatFlags PathText = TextFormatFlags.PathEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter;
 
         private readonly string? backend;
         private readonly string? inUseFile;
@@ -77,7 +79,7 @@ namespace EvtaLix.Setup.UI
         private RoundedBox FolderBox(string folder)
         {
             RoundedBox box = Add(new RoundedBox(), Edge, 128, 496, 40);
-            Add(new TextLabel { Text = folder, BackColor = Theme.Surface, Flags = TextFormatFlags.PathEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter }, 12, 10, 384, 20, box);
+            Add(new TextLabel { Text = folder, BackColor = Theme.Surface, Flags = PathText }, 12, 10, 384, 20, box);
             return box;
         }
 
@@ -235,7 +237,7 @@ namespace EvtaLix.Setup.UI
             AcceptButton = null;
             Add(new HeaderGlyph { Mode = mode, Logo = logo }, Edge, 28, 48, 48);
             Add(new TextLabel { Text = title, Font = Theme.TitleFont }, 96, 24, 432, 32);
-            Add(new TextLabel { Text = subtitle, ForeColor = Theme.Muted, Flags = TextFormatFlags.PathEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter }, 96, 56, 432, 22);
+            Add(new TextLabel { Text = subtitle, ForeColor = Theme.Muted, Flags = PathText }, 96, 56, 432, 22);
         }
 
         private void Notes(List<string> notes)
