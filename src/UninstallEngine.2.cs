@@ -194,7 +194,7 @@ namespace EvtaLix.Setup
 				// A folder without a marker falls back to the default executable name.
 				FinishRemoval(dir, marker?.Executable ?? "evtalix-launcher.exe", marker, result);
 			}
-			catch (Exception ex) { Log.Error($"Could not finish removing {dir}", ex); }
+			catch (Exception ex) { Log.Error($"Could not finish removing {dir}", ex); result.Problems.Add($"Some files in {dir} couldn't be removed."); result.Failed = true; }
 		}
 
 		private static void FinishRemoval(string dir, string exeName, InstallMarker? marker, UninstallResult result)

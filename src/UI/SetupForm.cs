@@ -104,7 +104,7 @@ namespace EvtaLix.Setup.UI
 
         private void ShowUninstalled(UninstallResult result)
         {
-            ExitCode = 0;
+            ExitCode = result.Failed ? 1 : 0;
             Page(result.Failed ? GlyphMode.Error : GlyphMode.Success,
                 result.Success ? "EvtaLix Launcher was removed" : "Uninstall finished with notes", installDir);
             Notes(result.Problems);
